@@ -12,14 +12,14 @@ namespace ReinstallTool
     public static class DarkDialog
     {
         // 面板调色板：深蓝底 / 深蓝分隔线 / 浅色主字 / 灰蓝副字 / 青色强调 / 琥珀色警告 / 红色危险
-        private static readonly Brush Bg = new SolidColorBrush(Color.FromRgb(0x0e, 0x1a, 0x2e));     // 窗口底色
-        private static readonly Brush BarBg = new SolidColorBrush(Color.FromRgb(0x0d, 0x16, 0x26));
-        private static readonly Brush Line = new SolidColorBrush(Color.FromRgb(0x1e, 0x3a, 0x5f));    // 细边框/分隔线
-        private static readonly Brush Fg = new SolidColorBrush(Color.FromRgb(0xe6, 0xed, 0xf7));      // 主字
-        private static readonly Brush FgDim = new SolidColorBrush(Color.FromRgb(0x8f, 0xa6, 0xc2));   // 副字
-        private static readonly Brush Accent = new SolidColorBrush(Color.FromRgb(0x00, 0xb4, 0xe6)); // 主强调
-        private static readonly Brush Warn = new SolidColorBrush(Color.FromRgb(0xf5, 0xa6, 0x23));   // 警告（琥珀）
-        private static readonly Brush Danger = new SolidColorBrush(Color.FromRgb(0xff, 0x6b, 0x6b));
+        internal static readonly Brush Bg = new SolidColorBrush(Color.FromRgb(0x0e, 0x1a, 0x2e));     // 窗口底色
+        internal static readonly Brush BarBg = new SolidColorBrush(Color.FromRgb(0x0d, 0x16, 0x26));
+        internal static readonly Brush Line = new SolidColorBrush(Color.FromRgb(0x1e, 0x3a, 0x5f));    // 细边框/分隔线
+        internal static readonly Brush Fg = new SolidColorBrush(Color.FromRgb(0xe6, 0xed, 0xf7));      // 主字
+        internal static readonly Brush FgDim = new SolidColorBrush(Color.FromRgb(0x8f, 0xa6, 0xc2));   // 副字
+        internal static readonly Brush Accent = new SolidColorBrush(Color.FromRgb(0x00, 0xb4, 0xe6)); // 主强调
+        internal static readonly Brush Warn = new SolidColorBrush(Color.FromRgb(0xf5, 0xa6, 0x23));   // 警告（琥珀）
+        internal static readonly Brush Danger = new SolidColorBrush(Color.FromRgb(0xff, 0x6b, 0x6b));
 
         /// <summary>
         /// Shows a one-button notice. If both flags are set, danger wins and picks the red accent
@@ -213,7 +213,7 @@ namespace ReinstallTool
         }
 
         // 主按钮 = 强调色底 + 深色字；次按钮 = 深蓝底 + 灰色字
-        private static Button MakeButton(string text, bool primary)
+        internal static Button MakeButton(string text, bool primary)
         {
             var btn = new Button
             {
