@@ -53,7 +53,7 @@ namespace ReinstallTool
 
             // 装机环境：载荷预备的阶段 / 进度 / 来源
             _phase = new TextBlock { Text = "正在准备装机环境…", Foreground = DarkDialog.Fg, FontSize = 14, TextWrapping = TextWrapping.Wrap };
-            _prepBar = MakeBar();
+            _prepBar = SplashWindow.MakeBar();
             _source = new TextBlock { Foreground = DarkDialog.FgDim, FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis };
             stack.Children.Add(_phase);
             stack.Children.Add(_prepBar);
@@ -70,7 +70,7 @@ namespace ReinstallTool
                 FontSize = 14,
                 Padding = new Thickness(10, 0, 10, 0),
                 VerticalContentAlignment = VerticalAlignment.Center,
-                Background = BarFill,
+                Background = InputBg,
                 Foreground = DarkDialog.Fg,
                 BorderBrush = DarkDialog.Line,
                 CaretBrush = DarkDialog.Fg
@@ -102,18 +102,8 @@ namespace ReinstallTool
             Closed += (_, __) => { _timer.Stop(); _downloader.Dispose(); };
         }
 
-        private static readonly Brush BarFill = new SolidColorBrush(Color.FromRgb(0x15, 0x22, 0x38));
-
-        private static ProgressBar MakeBar() => new ProgressBar
-        {
-            Minimum = 0,
-            Maximum = 1,
-            Height = 6,
-            Margin = new Thickness(0, 10, 0, 8),
-            Foreground = DarkDialog.Accent,
-            Background = DarkDialog.BarBg,
-            BorderThickness = new Thickness(0)
-        };
+        // 输入框底色（同 LocalMirrorGate 的输入框）
+        private static readonly Brush InputBg = new SolidColorBrush(Color.FromRgb(0x15, 0x22, 0x38));
 
         /// <summary>下载卡片：各项绑定到当前这次运行的 DownloadTaskVm（DataContext）。</summary>
         private Border BuildCard()
@@ -133,7 +123,7 @@ namespace ReinstallTool
             var status = new TextBlock { Foreground = DarkDialog.Accent, FontSize = 13, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) };
             status.SetBinding(TextBlock.TextProperty, new Binding(nameof(DownloadTaskVm.RowStatus)));
 
-            var bar = MakeBar();
+            var bar = SplashWindow.MakeBar();
             bar.SetBinding(ProgressBar.ValueProperty, new Binding(nameof(DownloadTaskVm.Progress)) { Mode = BindingMode.OneWay });
             bar.SetBinding(VisibilityProperty, new Binding(nameof(DownloadTaskVm.CardBarVisible)) { Converter = vis });
 
@@ -250,7 +240,7 @@ namespace ReinstallTool
 
         private async Task RunAsync(string? local, Uri? uri)
         {
-            var source = local ?? uri!.ToString();
+            var source = local ?? uri!.AbsoluteUri;
             var vm = new DownloadTaskVm("系统镜像", SourceAlias.Mask(source));
             _vm = vm;
             _card.DataContext = vm;
@@ -281,7 +271,7 @@ namespace ReinstallTool
             }
             else
             {
-                image = Path.Combine(workRoot, Path.GetFileName(uri!.AbsolutePath));
+                image = Path.Combine(workRoot, Uri.UnescapeDataString(Path.GetFileName(uri!.AbsolutePath)));
                 var progress = new Progress<DownloadProgress>(p =>
                 {
                     vm.Progress = p.Fraction;

@@ -27,16 +27,7 @@ namespace ReinstallTool
             stack.Children.Add(new TextBlock { Text = "小白装机", Foreground = DarkDialog.Fg, FontSize = 22, FontWeight = FontWeights.Bold });
             stack.Children.Add(new TextBlock { Text = App.VersionLabel, Foreground = DarkDialog.FgDim, FontSize = 12, Margin = new Thickness(0, 4, 0, 18) });
             _phase = new TextBlock { Foreground = DarkDialog.Fg, FontSize = 14, TextTrimming = TextTrimming.CharacterEllipsis };
-            _bar = new ProgressBar
-            {
-                Minimum = 0,
-                Maximum = 1,
-                Height = 6,
-                Margin = new Thickness(0, 10, 0, 10),
-                Foreground = DarkDialog.Accent,
-                Background = DarkDialog.BarBg,
-                BorderThickness = new Thickness(0)
-            };
+            _bar = MakeBar();
             _source = new TextBlock { Foreground = DarkDialog.FgDim, FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis };
             stack.Children.Add(_phase);
             stack.Children.Add(_bar);
@@ -51,6 +42,18 @@ namespace ReinstallTool
             _bar.Value = fraction;
             _source.Text = SourceLine(source, detail);
         }
+
+        /// <summary>0–1 的细进度条（强调色）。</summary>
+        internal static ProgressBar MakeBar() => new ProgressBar
+        {
+            Minimum = 0,
+            Maximum = 1,
+            Height = 6,
+            Margin = new Thickness(0, 10, 0, 10),
+            Foreground = DarkDialog.Accent,
+            Background = DarkDialog.BarBg,
+            BorderThickness = new Thickness(0)
+        };
 
         /// <summary>来源行：脱敏后的来源 + 细节（速度/字节等）。</summary>
         internal static string SourceLine(string source, string detail)
