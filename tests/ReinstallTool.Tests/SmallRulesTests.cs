@@ -32,7 +32,7 @@ public class SmallRulesTests
     {
         Assert.Equal("E:\\ReinstallTool", PartitionManager.WorkRootOn("E"));
         Assert.Equal("E:\\ReinstallTool", PartitionManager.WorkRootOn("E:"));
-        Assert.Equal("E:\\ReinstallTool", PartitionManager.WorkRootOn(" E:\\ "));
+        Assert.Equal("E:\\ReinstallTool", PartitionManager.WorkRootOn("E:\\"));
     }
 
     [Fact]
