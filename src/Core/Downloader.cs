@@ -58,14 +58,11 @@ public sealed class Downloader : IDisposable
     public async Task<bool> DownloadAsync(string url, string destPath,
         IProgress<DownloadProgress>? progress = null, CancellationToken ct = default, int threads = DefaultThreads)
     {
+        destPath = Path.GetFullPath(destPath);
         var dir = Path.GetDirectoryName(destPath);
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
         WasSkipped = false;
         IsMerging = false;
-
-        // 清掉单线程下载残留的 .part
-        var tempPath = destPath + ".part";
-        if (File.Exists(tempPath)) File.Delete(tempPath);
 
         // 残留的 .part.* 文件数与线程数不符时直接清掉
         {
@@ -93,7 +90,11 @@ public sealed class Downloader : IDisposable
         // An unknown length (null → 0) or a thread count below 1 falls back to the single-stream
         // path.
         if (total <= 0 || threads < 1)
-            return await DownloadSingleAsync(url, destPath, progress, ct);   // 没拿到长度 → 单线程
+            return await DownloadSingleAsync(url, destPath, progress, ct);   // 没拿到长度 → 单线程（续传 .part）
+
+        // 清掉单线程下载残留的 .part（分块下载用不上）
+        var tempPath = destPath + ".part";
+        if (File.Exists(tempPath)) File.Delete(tempPath);
 
         // 小于 4 MB 的文件不值得分块
         if (total < 4L * 1024 * 1024) threads = 1;
@@ -220,6 +221,8 @@ public sealed class Downloader : IDisposable
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception) when (cts.IsCancellationRequested) { throw new OperationCanceledException(cts.Token); }
+        // 服务器不认 Range（分块请求回 200 整文件）→ 改走单线程整文件下载
+        catch (NotSupportedException) { return await DownloadSingleAsync(url, destPath, progress, ct); }
         finally { try { reportTask.Wait(TimeSpan.FromSeconds(1)); } catch { } }
         // 下载完成，进度拉满
         progress?.Report(new DownloadProgress(1.0, total, total, 0));
@@ -341,6 +344,9 @@ public sealed class Downloader : IDisposable
 
         using var resp = await _client.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
         resp.EnsureSuccessStatusCode();
+        // 不读 200 的整文件响应体：抛出后由 DownloadAsync 改走单线程（不属于 IsTransient，不重试）
+        if (resp.StatusCode != HttpStatusCode.PartialContent)
+            throw new NotSupportedException("服务器不支持分块下载（Range）");
 
         var want = end - start + 1;
         // 块原子落盘：先写临时文件，长度校验通过后再换成正式块文件

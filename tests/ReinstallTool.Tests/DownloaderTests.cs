@@ -26,6 +26,7 @@ public sealed class DownloaderTests : IDisposable
     private bool _headFails;     // HEAD 回 405
     private bool _sendShort;     // 每个 Range 少发 1 字节
     private bool _slow;          // 分片慢慢发
+    private bool _ignoreRange;   // 不认 Range：GET 一律回 200 整文件
 
     public DownloaderTests()
     {
@@ -78,7 +79,7 @@ public sealed class DownloaderTests : IDisposable
                 return;
             }
             long start = 0, end = Data.Length - 1;
-            var range = ctx.Request.Headers["Range"];
+            var range = _ignoreRange ? null : ctx.Request.Headers["Range"];
             if (range != null)
             {
                 var parts = range.Substring("bytes=".Length).Split('-');
@@ -139,17 +140,27 @@ public sealed class DownloaderTests : IDisposable
     }
 
     [Fact]
-    public async Task Without_a_length_the_single_stream_ignores_a_stale_part()
+    public async Task Without_a_length_the_single_stream_resumes_its_part()
     {
         _headFails = true;
-        File.WriteAllBytes(_dest + ".part", new byte[1000]);
+        File.WriteAllBytes(_dest + ".part", Data.Take(1000).ToArray());
         using var dl = new Downloader();
         var rec = new Recorder();
         Assert.True(await dl.DownloadAsync(_url, _dest, rec, CancellationToken.None, 1));
         Assert.Equal(Data, File.ReadAllBytes(_dest));
         Assert.False(File.Exists(_dest + ".part"));
-        Assert.Empty(_rangeStarts);
+        Assert.Equal(new long[] { 1000 }, _rangeStarts);
         Assert.Equal(1.0, rec.Reports.Last().Fraction);
+    }
+
+    [Fact]
+    public async Task A_server_that_ignores_range_is_read_in_one_stream()
+    {
+        _ignoreRange = true;
+        using var dl = new Downloader();
+        Assert.True(await dl.DownloadAsync(_url, _dest, null, CancellationToken.None, 4));
+        Assert.Equal(Data, File.ReadAllBytes(_dest));
+        Assert.Empty(LeftBlocks());
     }
 
     [Fact]
