@@ -17,7 +17,7 @@ public class SmallRulesTests
     }
 
     [Fact]
-    public void Relative_path_of_a_file_below_its_base()
+    public void Relative_path_of_a_file_below_its_base_or_on_another_host()
     {
         var root = Path.GetTempPath();
         var sep = Path.DirectorySeparatorChar;
@@ -25,6 +25,8 @@ public class SmallRulesTests
         var file = Path.Combine(baseDir, "payload", "boot file.wim");
         Assert.Equal("payload" + sep + "boot file.wim", PathCompat.GetRelativePath(baseDir, file));
         Assert.Equal("payload" + sep + "boot file.wim", PathCompat.GetRelativePath(baseDir + sep, file));
+        // 不在同一盘（网络共享）：原样返回目标路径
+        Assert.Equal(@"\\srv\share\a.wim", PathCompat.GetRelativePath(baseDir, @"\\srv\share\a.wim"));
     }
 
     [Fact]

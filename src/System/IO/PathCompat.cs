@@ -13,8 +13,10 @@ namespace System.IO
             Uri baseUri = new Uri(AppendSep(relativeTo));
             Uri fullUri = new Uri(path);
             Uri relUri = baseUri.MakeRelativeUri(fullUri);
+            // 目标不在同一盘（如另一主机的共享）时 MakeRelativeUri 给回绝对 URI：与框架方法一样返回目标路径
+            if (relUri.IsAbsoluteUri) return path;
             string rel = Uri.UnescapeDataString(relUri.ToString().Replace('/', Path.DirectorySeparatorChar));
-            return rel;
+            return rel.Length == 0 ? "." : rel;
         }
 
         private static string AppendSep(string p) => string.IsNullOrEmpty(p) ? Path.DirectorySeparatorChar.ToString() : p.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.OrdinalIgnoreCase) ? p : p + Path.DirectorySeparatorChar;
