@@ -4,7 +4,7 @@ namespace ReinstallTool.Core
 {
     /// <summary>
     /// 生成无人值守应答文件：
-    /// 跳过开机欢迎、建 Administrator 并自动登录，首次登录后自动拉起装机管家。
+    /// 跳过开机欢迎、建 Administrator 并自动登录一次，首次登录后自动拉起装机管家。
     /// 时区固定为北京时间（China Standard Time）。
     /// </summary>
     public static class UnattendBuilder
@@ -75,8 +75,9 @@ namespace ReinstallTool.Core
             // 自动登录；账户由上面的 UserAccounts 建立。
             sb.AppendLine(@"      <AutoLogon>");
             sb.AppendLine(@"        <Password><Value>admin</Value><PlainText>true</PlainText></Password>");
-            // Without a LogonCount, this file leaves automatic logon on after the first sign-in.
+            // LogonCount 1: only the first sign-in (which runs the command above) is automatic.
             sb.AppendLine(@"        <Enabled>true</Enabled>");
+            sb.AppendLine(@"        <LogonCount>1</LogonCount>");
             sb.AppendLine(@"        <Username>Administrator</Username>");
             sb.AppendLine(@"      </AutoLogon>");
             sb.AppendLine(@"    </component>");

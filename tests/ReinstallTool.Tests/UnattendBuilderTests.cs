@@ -15,6 +15,7 @@ public class UnattendBuilderTests
         Assert.Equal(@"%SystemDrive%\TPSoft\AppManager.exe", doc.Descendants(U + "CommandLine").Single().Value);
         Assert.Equal(doc.Descendants(U + "LocalAccount").Single().Element(U + "Name").Value,
                      doc.Descendants(U + "AutoLogon").Single().Element(U + "Username").Value);
+        Assert.Equal("1", doc.Descendants(U + "AutoLogon").Single().Element(U + "LogonCount")?.Value);
     }
 
     [Fact]
