@@ -182,12 +182,13 @@ namespace ReinstallTool.Core
                 if (freeLetter == null) { error = "没有可用的盘符可以分配给新分区"; return false; }
 
                 // Placeholders are {0} the minimum reuse size in bytes, {1} and {3} the same free
-                // letter, and {2} the bytes to shrink. Doubled braces are PowerShell blocks.
+                // letter, {2} the bytes to shrink and {4} the system drive letter. Doubled braces
+                // are PowerShell blocks.
                 string script = string.Format(@"
 $ErrorActionPreference = 'Stop'
 try {{
   if (-not (Get-Command Resize-Partition -ErrorAction SilentlyContinue)) {{ Write-Output 'ERR:no-storage-module'; exit 9 }}
-  $p  = Get-Partition -DriveLetter C
+  $p  = Get-Partition -DriveLetter {4}
   $dn = $p.DiskNumber
   $pn = $p.PartitionNumber
   $origSize = $p.Size
@@ -195,7 +196,7 @@ try {{
   # 第 0 步：以前的失败留下过什么，先看能不能直接用。
   # 系统盘后面紧邻、没有盘符、空间够用的分区，就是历次「压缩了系统盘、却没建成工作盘」的残留，
   # 直接把它格式化成 NTFS 拿来用：既不重复压缩系统盘，也不再往磁盘上叠一个新分区。
-  # 只认「紧挨着 C 尾部」的那一个，不碰更远处用户自己的分区。
+  # 只认「紧挨着系统盘尾部」的那一个，不碰更远处用户自己的分区。
   Write-Output 'STEP:0'
   $reuse = Get-Partition -DiskNumber $dn |
            Where-Object {{ $_.PartitionNumber -ne $pn -and -not $_.DriveLetter -and $_.Offset -eq ($p.Offset + $p.Size) -and $_.Size -ge {0} }} |
@@ -253,7 +254,7 @@ try {{
     # 无盘符建出来 → 按分区对象格式化 → 格式化完成后才给盘符。
     try {{ $np = New-Partition -DiskNumber $dn -UseMaximumSize }}
     catch {{ Write-Output ('ERR:new-partition:' + $_.Exception.Message) }}
-    if (-not $np) {{ exit 5 }}
+    if (-not $np) {{ try {{ Resize-Partition -DiskNumber $dn -PartitionNumber $pn -Size $origSize }} catch {{ }}; exit 5 }}
     $letter = '{3}'
   }}
   Write-Output 'STEP:3'
@@ -301,7 +302,7 @@ try {{
   Write-Output ('ERR:' + $_.Exception.Message)
   exit 1
 }}
-", minKeepBytes, freeLetter.Value, wantBytes, freeLetter.Value);
+", minKeepBytes, freeLetter.Value, wantBytes, freeLetter.Value, SystemDrive.TrimEnd('\\').TrimEnd(':'));
 
                 // The callback runs on the output-reading thread, so progress is invoked off the
                 // caller's thread.
