@@ -74,7 +74,11 @@ namespace ReinstallTool
             // 兜底一：非 UI 线程异常
             AppDomain.CurrentDomain.FirstChanceException += (s, ex) =>
             {
+                // 写日志失败（如日志正被别的线程追加）抛出的异常也会进到这里：同一线程不重入，免得递归到栈溢出
+                if (_inFirstChance) return;
+                _inFirstChance = true;
                 try { File.AppendAllText(stepLog, "[FirstChance] " + ex.Exception.GetType().Name + ": " + ex.Exception.Message + Environment.NewLine); } catch { }
+                finally { _inFirstChance = false; }
             };
             AppDomain.CurrentDomain.UnhandledException += (s, ex) =>
             {
@@ -100,6 +104,8 @@ namespace ReinstallTool
 
             StartupAsync(e, Step);
         }
+
+        [ThreadStatic] private static bool _inFirstChance;
 
         private static string DescribeException(Exception ex)
         {
@@ -282,7 +288,7 @@ namespace ReinstallTool
             }
         }
 
-        /// <summary>读取服务器现场写入的 &lt;URL&gt;.sha256（10 秒超时），取首个字段；不足 64 位或失败时返回 null。</summary>
+        /// <summary>读取服务器现场写入的 &lt;URL&gt;.sha256（10 秒超时，仅供哈希不符时记日志），取首个字段；不足 64 位或失败时返回 null。</summary>
         private static async Task<string?> TryFetchRemoteShaAsync(string url, CancellationToken ct)
         {
             try
@@ -298,7 +304,7 @@ namespace ReinstallTool
             catch { return null; }
         }
 
-        /// <summary>服务器模式：按清单下载本机缺失的组件，有 SHA-256 时校验（与清单不符时以服务器 .sha256 校准），
+        /// <summary>服务器模式：按清单下载本机缺失的组件，有 SHA-256 时校验（与清单不符即删除并报失败），
         /// 压缩包扁平解压到目标目录。</summary>
         private static async Task<bool> EnsureRemotePayloadCoreAsync(Action<string, double, string, string>? report, CancellationToken ct)
         {
@@ -311,7 +317,7 @@ namespace ReinstallTool
                 var json = File.ReadAllText(manifestPath);
                 manifest = JsonSerializer.Deserialize<RemotePayloadManifest>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new RemotePayloadManifest();
             }
-            catch { return true; }
+            catch (Exception ex) { report?.Invoke("读取装机组件清单失败：" + ex.Message, 0, "", "失败"); return false; }
             if (manifest.Files == null || manifest.Files.Count == 0) return true;
             var toFetch = manifest.Files.Where(f => !IsFileReady(System.IO.Path.Combine(baseDir, f.Path.Replace('/', System.IO.Path.DirectorySeparatorChar)), f.Size)).ToList();
             if (toFetch.Count == 0) return true;
@@ -357,21 +363,13 @@ namespace ReinstallTool
                         var actualSha = await HashUtil.ComputeSha256Async(dest);
                         if (!string.Equals(actualSha, f.Sha256, StringComparison.OrdinalIgnoreCase))
                         {
-                            // 清单 sha256 可能滞后 → 取 GET <URL>.sha256（服务器现场写入）按服务器现场值校验
+                            // 只认清单的 sha256：同一服务器给的 <URL>.sha256 替代不了校验，只记进日志便于排查
                             var liveSha = await TryFetchRemoteShaAsync(url, ct);
-                            if (!string.IsNullOrEmpty(liveSha) && string.Equals(actualSha, liveSha, StringComparison.OrdinalIgnoreCase))
-                            {
-                                f.Sha256 = liveSha; // 以服务器现场值为准
-                                try { System.IO.File.AppendAllText(System.IO.Path.Combine(baseDir, "startup.log"), System.DateTime.Now.ToString("HH:mm:ss.fff") + " [V90] 组件已更新，按服务器哈希校准：" + f.Path + " " + actualSha.Substring(0, 16) + Environment.NewLine); } catch { }
-                            }
-                            else
-                            {
-                                // SHA-256 与清单、服务器值均不符 → 删除并报失败
-                                try { File.Delete(dest); } catch { }
-                                try { System.IO.File.AppendAllText(System.IO.Path.Combine(baseDir, "startup.log"), System.DateTime.Now.ToString("HH:mm:ss.fff") + " [V90] 组件哈希不符：" + f.Path + " 实际=" + actualSha + " 清单=" + f.Sha256 + (string.IsNullOrEmpty(liveSha) ? " 服务器无 .sha256" : " 服务器=" + liveSha) + Environment.NewLine); } catch { }
-                                report?.Invoke("工具完整性验证失败，正在自动修复…", 0, "", "失败");
-                                return false;
-                            }
+                            // SHA-256 与清单不符 → 删除并报失败
+                            try { File.Delete(dest); } catch { }
+                            try { System.IO.File.AppendAllText(System.IO.Path.Combine(baseDir, "startup.log"), System.DateTime.Now.ToString("HH:mm:ss.fff") + " [V90] 组件哈希不符：" + f.Path + " 实际=" + actualSha + " 清单=" + f.Sha256 + (string.IsNullOrEmpty(liveSha) ? " 服务器无 .sha256" : " 服务器=" + liveSha) + Environment.NewLine); } catch { }
+                            report?.Invoke("工具完整性验证失败，正在自动修复…", 0, "", "失败");
+                            return false;
                         }
                     }
                     if (f.Archive && !string.IsNullOrEmpty(f.ExtractTo))
@@ -418,6 +416,7 @@ namespace ReinstallTool
                     if (commonTop == null) commonTop = segs[0];
                     else if (!string.Equals(commonTop, segs[0], StringComparison.OrdinalIgnoreCase)) { hasEntryWithoutTop = false; break; }
                 }
+                var root = System.IO.Path.GetFullPath(targetDir).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
                 foreach (var entry in zip.Entries)
                 {
                     if (entry.FullName.EndsWith("/") || entry.Name.Length == 0) continue;
@@ -429,6 +428,9 @@ namespace ReinstallTool
                         if (pos >= 0) relative = relative.Substring(pos + 1);
                     }
                     var target = System.IO.Path.Combine(targetDir, relative);
+                    // 条目路径（含 ..\ 或绝对路径）不得落到目标目录之外
+                    if (!System.IO.Path.GetFullPath(target).StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                        throw new InvalidDataException("压缩包条目超出解压目录：" + entry.FullName);
                     var d = System.IO.Path.GetDirectoryName(target);
                     if (!string.IsNullOrEmpty(d)) Directory.CreateDirectory(d);
                     using (var es = entry.Open()) using (var fs = File.Create(target)) es.CopyTo(fs);
@@ -450,7 +452,7 @@ namespace ReinstallTool
                 var json = File.ReadAllText(manifestPath);
                 manifest = JsonSerializer.Deserialize<RemotePayloadManifest>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new RemotePayloadManifest();
             }
-            catch { return true; }
+            catch (Exception ex) { report?.Invoke("读取装机组件清单失败：" + ex.Message, 0, "", "失败"); return false; }
             if (manifest.Files == null || manifest.Files.Count == 0) return true;
 
             // 逐项记录本地源是否存在，便于排查目录层级不一致。
