@@ -215,15 +215,17 @@ public sealed class Downloader : IDisposable
             }
         }, cts.Token);
 
+        var noRange = false;
         try
         {
             await Task.WhenAll(tasks);
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception) when (cts.IsCancellationRequested) { throw new OperationCanceledException(cts.Token); }
-        // 服务器不认 Range（分块请求回 200 整文件）→ 改走单线程整文件下载
-        catch (NotSupportedException) { return await DownloadSingleAsync(url, destPath, progress, ct); }
+        catch (NotSupportedException) { noRange = true; }
         finally { try { reportTask.Wait(TimeSpan.FromSeconds(1)); } catch { } }
+        // 服务器不认 Range（分块请求回 200 整文件）→ 分块的进度汇报停下后改走单线程整文件下载
+        if (noRange) return await DownloadSingleAsync(url, destPath, progress, ct);
         // 下载完成，进度拉满
         progress?.Report(new DownloadProgress(1.0, total, total, 0));
 
