@@ -66,14 +66,12 @@ public sealed class Downloader : IDisposable
 
         // 残留的 .part.* 文件数与线程数不符时直接清掉
         {
-            var latest = threads;
-            var dirName0 = dir ?? "";
-            var existing = !string.IsNullOrEmpty(dirName0)
-                ? Directory.GetFiles(dirName0, Path.GetFileName(destPath) + ".part.*")
+            var existing = !string.IsNullOrEmpty(dir)
+                ? Directory.GetFiles(dir, Path.GetFileName(destPath) + ".part.*")
                 : Array.Empty<string>();
             // The .part.* files come from a different scheme. If their count doesn't equal the
             // thread count they are all removed, and a matching count leaves them untouched.
-            if (existing.Length != latest)
+            if (existing.Length != threads)
                 foreach (var f in existing) File.Delete(f);
         }
 
@@ -170,7 +168,7 @@ public sealed class Downloader : IDisposable
                 // 盘上已完整的块（进度已在续传扫描时计入）直接跳过
                 if (!File.Exists(blkFile) || new FileInfo(blkFile).Length != (end - start + 1))
                 {
-                    var rl2 = 1;
+                    var attempt = 1;
                     while (true)
                     {
                         try
@@ -180,13 +178,13 @@ public sealed class Downloader : IDisposable
                             break;      // 这块下好了，拿下一块
                         }
                         catch (Exception) when (cts.IsCancellationRequested) { throw new OperationCanceledException(cts.Token); }
-                        catch (Exception ex) when (rl2 < 4 && IsTransient(ex))
+                        catch (Exception ex) when (attempt < 4 && IsTransient(ex))
                         {
                             // 等 500ms·轮 后重试；取消时抛 OperationCanceledException
-                            try { await Task.Delay(500 * rl2, cts.Token); }
+                            try { await Task.Delay(500 * attempt, cts.Token); }
                             catch (OperationCanceledException) { throw; }
                         }
-                        rl2++;
+                        attempt++;
                     }
                 }
             }
@@ -240,20 +238,18 @@ public sealed class Downloader : IDisposable
             .ToArray();
         using (var outFs = new FileStream(destPath, FileMode.Create, FileAccess.Write, FileShare.None))
         {
-            long mergedInner = 0;
             foreach (var f in blkFiles)
             {
                 using (var inFs = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     await inFs.CopyToAsync(outFs);
-                    mergedInner += inFs.Length;
+                    mergedBytes += inFs.Length;
                 }
                 try { File.Delete(f); } catch { }
                 // 合并阶段每块报一次进度
-                progress?.Report(new DownloadProgress(total > 0 ? Math.Min(1.0, (double)mergedInner / total) : 1.0, mergedInner, total, 0));
+                progress?.Report(new DownloadProgress(total > 0 ? Math.Min(1.0, (double)mergedBytes / total) : 1.0, mergedBytes, total, 0));
             }
             await outFs.FlushAsync(ct);
-            mergedBytes = mergedInner;
         }
 
         // 校验合并后的大小
