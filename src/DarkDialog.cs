@@ -41,10 +41,7 @@ namespace ReinstallTool
         /// <summary>无次按钮时返回 null；否则 true=主按钮 / false=取消或关闭。</summary>
         private static bool? Show(Window owner, string text, string title, Brush accent, string glyph, string primaryText, string? secondaryText)
         {
-            // Declared first so dlgRef can capture it below, which lets the click and key handlers
-            // close the window they belong to.
-            Window? dlg = null;
-            dlg = new Window
+            var dlg = new Window
             {
                 Owner = ResolveOwner(owner),
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
@@ -74,7 +71,7 @@ namespace ReinstallTool
             bar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             bar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });           // 关闭按钮
 
-            var barBar = new Border
+            var accentBar = new Border
             {
                 Width = 3,
                 Background = accent,
@@ -102,19 +99,18 @@ namespace ReinstallTool
                 Cursor = Cursors.Hand,
                 ToolTip = "关闭"
             };
-            var dlgRef = dlg;
             // The × sets no DialogResult, so ShowDialog returns false and Confirm treats it as a
             // refusal.
-            closeBtn.Click += (_, __) => dlgRef.Close();
+            closeBtn.Click += (_, __) => dlg.Close();
 
             Grid.SetColumn(barTitle, 1);
             Grid.SetColumn(closeBtn, 2);
-            bar.Children.Add(barBar);
+            bar.Children.Add(accentBar);
             bar.Children.Add(barTitle);
             bar.Children.Add(closeBtn);
             // DragMove throws InvalidOperationException when the left button is no longer pressed.
             // The exception is swallowed, so a quick click on the bar does nothing.
-            bar.MouseLeftButtonDown += (_, __) => { try { dlgRef.DragMove(); } catch { } };
+            bar.MouseLeftButtonDown += (_, __) => { try { dlg.DragMove(); } catch { } };
 
             stack.Children.Add(bar);
 
@@ -171,7 +167,7 @@ namespace ReinstallTool
             {
                 secondary = MakeButton(secondaryText, false);
                 secondary.Margin = new Thickness(0, 0, 12, 0);
-                secondary.Click += (_, __) => { dlgRef.DialogResult = false; dlgRef.Close(); };
+                secondary.Click += (_, __) => { dlg.DialogResult = false; dlg.Close(); };
                 buttons.Children.Add(secondary);
             }
             var primary = MakeButton(primaryText, true);
@@ -179,8 +175,8 @@ namespace ReinstallTool
             {
                 // DialogResult is set only in two-button mode. Info ignores the result and
                 // receives null.
-                if (secondaryText != null) dlgRef.DialogResult = true;
-                dlgRef.Close();
+                if (secondaryText != null) dlg.DialogResult = true;
+                dlg.Close();
             };
             buttons.Children.Add(primary);
             stack.Children.Add(buttons);
@@ -193,18 +189,18 @@ namespace ReinstallTool
             {
                 if (e.Key == Key.Escape)
                 {
-                    if (secondaryText != null) dlgRef.DialogResult = false;
-                    dlgRef.Close();
+                    if (secondaryText != null) dlg.DialogResult = false;
+                    dlg.Close();
                     e.Handled = true;
                 }
                 else if (e.Key == Key.Return)
                 {
-                    if (secondaryText != null) dlgRef.DialogResult = true;
-                    dlgRef.Close();
+                    if (secondaryText != null) dlg.DialogResult = true;
+                    dlg.Close();
                     e.Handled = true;
                 }
             };
-            dlg.Loaded += (_, __) => (secondaryText != null ? primary : primary)?.Focus();
+            dlg.Loaded += (_, __) => primary.Focus();
 
             var result = dlg.ShowDialog();
             // One-button mode always returns null. Two-button mode turns a null ShowDialog result
