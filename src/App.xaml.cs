@@ -1,12 +1,10 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
@@ -15,8 +13,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
-using System.Windows.Threading;
-using Microsoft.Win32;
 using ReinstallTool.Core;
 
 namespace ReinstallTool
@@ -59,12 +55,12 @@ namespace ReinstallTool
             Step("OnStartup begin, mode=" + ResolveRunMode(e));
 
             // Win7/旧系统/禁用 DWM/远程会话下的 WPF 软件回退（Step 标记使无弹窗也可定位）。
-            if (ShouldForceSoftwareRender(out string _renderWhy))
+            if (ShouldForceSoftwareRender(out string renderWhy))
             {
                 // SoftwareOnly = WPF 完全走 WARP/软件光栅化，不碰 GPU/DWM（ProcessRenderMode 须在
                 // 任何窗体创建前设，且须在 Application 构造之后；OnStartup 即在进入消息循环前）。
                 RenderOptions.ProcessRenderMode = RenderMode.SoftwareOnly;
-                Step("RenderMode=SoftwareOnly (" + _renderWhy + ")");
+                Step("RenderMode=SoftwareOnly (" + renderWhy + ")");
             }
             else
             {
@@ -100,7 +96,7 @@ namespace ReinstallTool
                 try { File.WriteAllText(logPath, "[TaskScheduler] " + ex.Exception?.ToString() + Environment.NewLine); } catch { }
             };
 
-            ProgressSweep.Install(s => { try { System.IO.File.AppendAllText(stepLog, DateTime.Now.ToString("HH:mm:ss.fff") + " " + s + Environment.NewLine); } catch { } });
+            ProgressSweep.Install(Step);
 
             StartupAsync(e, Step);
         }
@@ -367,7 +363,7 @@ namespace ReinstallTool
                             var liveSha = await TryFetchRemoteShaAsync(url, ct);
                             // SHA-256 与清单不符 → 删除并报失败
                             try { File.Delete(dest); } catch { }
-                            try { System.IO.File.AppendAllText(System.IO.Path.Combine(baseDir, "startup.log"), System.DateTime.Now.ToString("HH:mm:ss.fff") + " [V90] 组件哈希不符：" + f.Path + " 实际=" + actualSha + " 清单=" + f.Sha256 + (string.IsNullOrEmpty(liveSha) ? " 服务器无 .sha256" : " 服务器=" + liveSha) + Environment.NewLine); } catch { }
+                            try { System.IO.File.AppendAllText(System.IO.Path.Combine(baseDir, "startup.log"), System.DateTime.Now.ToString("HH:mm:ss.fff") + " [RemotePayload] 组件哈希不符：" + f.Path + " 实际=" + actualSha + " 清单=" + f.Sha256 + (string.IsNullOrEmpty(liveSha) ? " 服务器无 .sha256" : " 服务器=" + liveSha) + Environment.NewLine); } catch { }
                             report?.Invoke("工具完整性验证失败，正在自动修复…", 0, "", "失败");
                             return false;
                         }
@@ -394,7 +390,7 @@ namespace ReinstallTool
                 }
                 return true;
             }
-            finally { ((IDisposable)dl)?.Dispose(); }
+            finally { dl.Dispose(); }
         }
 
         /// <summary>
@@ -407,21 +403,21 @@ namespace ReinstallTool
             {
                 // 判断是否单层同名子目录：所有文件 entry 路径第一段一致
                 string? commonTop = null;
-                bool hasEntryWithoutTop = true;
+                bool allUnderCommonTop = true;
                 foreach (var entry in zip.Entries)
                 {
                     if (entry.FullName.EndsWith("/") || entry.Name.Length == 0) continue;
                     var segs = entry.FullName.Split('/');
-                    if (segs.Length < 2) { hasEntryWithoutTop = false; break; }
+                    if (segs.Length < 2) { allUnderCommonTop = false; break; }
                     if (commonTop == null) commonTop = segs[0];
-                    else if (!string.Equals(commonTop, segs[0], StringComparison.OrdinalIgnoreCase)) { hasEntryWithoutTop = false; break; }
+                    else if (!string.Equals(commonTop, segs[0], StringComparison.OrdinalIgnoreCase)) { allUnderCommonTop = false; break; }
                 }
                 var root = System.IO.Path.GetFullPath(targetDir).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
                 foreach (var entry in zip.Entries)
                 {
                     if (entry.FullName.EndsWith("/") || entry.Name.Length == 0) continue;
                     var relative = entry.FullName.Replace('/', System.IO.Path.DirectorySeparatorChar);
-                    if (hasEntryWithoutTop && commonTop != null)
+                    if (allUnderCommonTop && commonTop != null)
                     {
                         // 扁平：跳过首段
                         int pos = relative.IndexOf(System.IO.Path.DirectorySeparatorChar);
