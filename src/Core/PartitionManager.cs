@@ -175,7 +175,7 @@ namespace ReinstallTool.Core
             {
                 long wantBytes = gb * GiB;
                 // The reuse threshold is fixed and does not depend on the requested shrink size.
-                long minKeepBytes = 12L * GiB;          // 可复用的残留分区至少要有 12 GB
+                long minKeepBytes = MinFreeGb * GiB;          // 可复用的残留分区至少要有 12 GB
                 // The letter is picked before the script runs; a disk that gets that letter in the
                 // meantime makes Set-Partition fail.
                 char? freeLetter = FindFreeDriveLetter();
