@@ -75,8 +75,8 @@ namespace ReinstallTool.Core
             // 自动登录；账户由上面的 UserAccounts 建立。
             sb.AppendLine(@"      <AutoLogon>");
             sb.AppendLine(@"        <Password><Value>admin</Value><PlainText>true</PlainText></Password>");
-            // LogonCount 1: only the first sign-in (which runs the command above) is automatic.
             sb.AppendLine(@"        <Enabled>true</Enabled>");
+            // 只自动登录一次：就是运行上面首次登录命令的那一次
             sb.AppendLine(@"        <LogonCount>1</LogonCount>");
             sb.AppendLine(@"        <Username>Administrator</Username>");
             sb.AppendLine(@"      </AutoLogon>");
